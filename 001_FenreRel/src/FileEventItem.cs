@@ -1,0 +1,70 @@
+namespace FenreRel;
+
+/// <summary>
+/// One queued unit of work; IsLocalSource tells a local watcher event apart from a cloud-driven
+/// sync.
+/// </summary>
+public class FileEventItem
+{
+    public FileSystemEventType EventType { get; set; }
+    public string FullPath { get; set; } = string.Empty;
+    public string? OldPath { get; set; }
+    public DateTime Timestamp { get; set; }
+    public bool IsLocalSource { get; set; }
+    public FileSyncAction? SyncAction { get; set; }
+    public CloudFile? CloudFile { get; set; }
+
+    public static FileEventItem CreateLocalFileItem(FileSystemEventType eventType, string fullPath,
+        string? oldPath = null, FileSyncAction? syncAction = null)
+    {
+        try
+        {
+            // For a rename the timestamp comes from the old path. If that file is already gone,
+            // FileInfo gives the 1601 placeholder instead of throwing.
+            var fileInfo = new FileInfo(string.IsNullOrEmpty(oldPath) ? fullPath : oldPath);
+            var item = new FileEventItem
+            {
+                EventType = eventType,
+                FullPath = fullPath,
+                OldPath = oldPath,
+                Timestamp = fileInfo.LastWriteTimeUtc,
+                IsLocalSource = true,
+                SyncAction = syncAction
+            };
+            
+            return item;
+        }
+        catch (Exception ex)
+        {
+            // The exception is logged and then rethrown, so the caller still has to handle it.
+            ActivityLog.LogDebug("Error - " + ex.Message);
+            
+            throw;
+        }
+    }
+    public static FileEventItem CreateCloudFileItem(FileSystemEventType eventType, string fullPath,
+        string? oldPath = null, FileSyncAction? syncAction = null, CloudFile? cloudFile = null)
+    {
+        try
+        {
+            var item = new FileEventItem
+            {
+                EventType = eventType,
+                FullPath = fullPath,
+                OldPath = oldPath,
+                Timestamp = cloudFile?.UpdatedAt ?? DateTime.UtcNow,
+                IsLocalSource = false,
+                SyncAction = syncAction,
+                CloudFile = cloudFile
+            };
+            
+            return item;
+        }
+        catch (Exception ex)
+        {
+            ActivityLog.LogDebug("Error - " + ex.Message);
+            
+            throw;
+        }
+    }
+}
