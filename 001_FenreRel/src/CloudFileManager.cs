@@ -590,9 +590,11 @@ public class CloudFileManager : CloudManager<CloudFile>
             // Update cache with merged list containing proper paths
             lock (_itemsLock)
             {
-                // The snapshot of the previous list is taken before merging, so _cloudItemsPrev
-                // holds the state from before this scan and can be compared with the new one.
-                _cloudItemsPrev = new List<CloudFile>(_cloudItems);
+                // The snapshot of the previous list is taken before merging, on the full listing
+                // only, so _cloudItemsPrev holds the state from before this scan and can be
+                // compared with the new one.
+                if (parentId == null)
+                    _cloudItemsPrev = new List<CloudFile>(_cloudItems);
                 
                 // Listed files are merged into the cache, never replacing it, so files absent from
                 // this response stay cached. A call with a parentId therefore adds that folder's

@@ -62,10 +62,10 @@ public class CloudScanner : ScannerBase
             }
 
             // Root items have no parent, so their path is just "/" plus the name. Slashes are then
-            // turned into backslashes and the result is appended to the base path. For example,
-            // "C:\Sync" plus "/A/b.fdx" gives "C:\Sync\A\b.fdx".
+            // turned into the system's directory separator and the result is appended to the base
+            // path. For example, on Windows "C:\Sync" plus "/A/b.fdx" gives "C:\Sync\A\b.fdx".
             cloudFile.FullPath = cloudFile.ParentId == null ? "/" + cloudFile.Name : _cloudFileManager.GetFullPath(cloudFile);
-            string filePath = cloudFile.FullPath.Replace('/', '\\');
+            string filePath = cloudFile.FullPath.Replace('/', Path.DirectorySeparatorChar);
             string? parentPath = Path.GetDirectoryName(filePath);
             string localFilePath = _localBasePath + filePath;
 
@@ -253,7 +253,7 @@ public class CloudScanner : ScannerBase
             }
 
             cloudProject.FullPath = cloudProject.ParentId == null ? "/" + cloudProject.Title : _cloudProjectManager.GetFullPath(cloudProject);
-            string filePath = cloudProject.FullPath.Replace('/', '\\');
+            string filePath = cloudProject.FullPath.Replace('/', Path.DirectorySeparatorChar);
             string localFilePath = _localBasePath + filePath;
 
             if (!IsWithinLocalBasePath(localFilePath))
@@ -321,7 +321,7 @@ public class CloudScanner : ScannerBase
 
             cloudItem.FullPath = cloudItem.ParentId == null ? "/" + cloudItem.Name : _cloudFileManager.GetFullPath(cloudItem);
 
-            string filePath = cloudItem.FullPath?.Replace('/', '\\') ?? "\\" + cloudItem.Name;
+            string filePath = cloudItem.FullPath?.Replace('/', Path.DirectorySeparatorChar) ?? Path.DirectorySeparatorChar + cloudItem.Name;
             string localFilePath = _localBasePath + filePath;
 
             if (!IsWithinLocalBasePath(localFilePath))
@@ -400,7 +400,7 @@ public class CloudScanner : ScannerBase
                     // The path is rebuilt for the old item. If its parent is also gone,
                     // GetFullPath decides what is returned.
                     cloudItem.FullPath = cloudItem.ParentId == null ? "/" + cloudItem.Name : _cloudFileManager.GetFullPath(cloudItem);
-                    string filePath = cloudItem.FullPath?.Replace('/', '\\') ?? "\\" + cloudItem.Name;
+                    string filePath = cloudItem.FullPath?.Replace('/', Path.DirectorySeparatorChar) ?? Path.DirectorySeparatorChar + cloudItem.Name;
                     string localFilePath = _localBasePath + filePath;
                     ActivityLog.LogDebug("Removed file detected: "+ cloudItem.Name +", local is at "+ localFilePath);
                     ActivityLog.LogInfo($"Cloud Scanner: {cloudItem.Name} was removed from cloud, queued for removal, local is at {localFilePath}.");
@@ -443,7 +443,7 @@ public class CloudScanner : ScannerBase
             ProjectScanned++;
 
             cloudProject.FullPath = cloudProject.ParentId == null ? "/" + cloudProject.Title : _cloudProjectManager.GetFullPath(cloudProject);
-            string filePath = cloudProject.FullPath?.Replace('/', '\\') ?? "\\" + cloudProject.Title;
+            string filePath = cloudProject.FullPath?.Replace('/', Path.DirectorySeparatorChar) ?? Path.DirectorySeparatorChar + cloudProject.Title;
             string localFilePath = _localBasePath + filePath;
 
             if (!IsWithinLocalBasePath(localFilePath))
@@ -519,7 +519,7 @@ public class CloudScanner : ScannerBase
                 {
                     // The FullPath stored on the previous snapshot is reused without being
                     // recomputed, because the parent may no longer exist in the current listing.
-                    string filePath = cloudProject.FullPath?.Replace('/', '\\') ?? "\\" + cloudProject.Title;
+                    string filePath = cloudProject.FullPath?.Replace('/', Path.DirectorySeparatorChar) ?? Path.DirectorySeparatorChar + cloudProject.Title;
                     string localFilePath = _localBasePath + filePath;
                     ActivityLog.LogDebug("Removed project detected: "+ cloudProject.Title +", local is at "+ localFilePath);
                     ActivityLog.LogInfo($"Cloud Scanner: {cloudProject.Title} was removed from cloud, queued to remove, local is at {localFilePath}.");
@@ -919,8 +919,7 @@ public class CloudScanner : ScannerBase
             baseFullPath += Path.DirectorySeparatorChar;
 
         string fullPath = Path.GetFullPath(localPath);
-        // The test ignores case, matching the case-insensitive Windows file system that the
-        // backslash paths assume.
+        // The test ignores case, matching the case-insensitive Windows file system.
         return fullPath.StartsWith(baseFullPath, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -19,9 +19,9 @@ public class FileEventItem
     {
         try
         {
-            // For a rename the timestamp comes from the old path. If that file is already gone,
-            // FileInfo gives the 1601 placeholder instead of throwing.
-            var fileInfo = new FileInfo(string.IsNullOrEmpty(oldPath) ? fullPath : oldPath);
+            // The timestamp comes from the path as it is now, so a rename keeps the file's time.
+            // A file that is already gone gives the 1601 placeholder instead of throwing.
+            var fileInfo = new FileInfo(fullPath);
             var item = new FileEventItem
             {
                 EventType = eventType,

@@ -371,8 +371,8 @@ public class LocalFileManager
                 continue;
             }
 
-            // Joins with a literal backslash, so the paths built here are Windows paths.
-            currentPath += $"\\{part}";
+            // Joins with the system's directory separator.
+            currentPath += $"{Path.DirectorySeparatorChar}{part}";
             Directory.CreateDirectory(currentPath);
         }
     }

@@ -6,6 +6,11 @@ namespace FenreRel;
 /// </summary>
 public class NetConnectionHelper
 {
+    /// <summary>
+    /// The site asked; SyncController sets it from AppSettings.ConnectivityCheckUrl.
+    /// </summary>
+    public static string CheckUrl { get; set; } = "https://www.google.com";
+
     public static async Task<bool> CheckConnectivityAsync()
     {
         try
@@ -15,7 +20,7 @@ public class NetConnectionHelper
 
             // A non-success status counts as offline just as a network error does; every failure
             // becomes false rather than an exception.
-            var response = await client.GetAsync("https://www.google.com");
+            var response = await client.GetAsync(CheckUrl);
             return response.IsSuccessStatusCode;
         }
         catch (HttpRequestException)

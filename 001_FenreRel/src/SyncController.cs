@@ -66,6 +66,7 @@ public class SyncController
         _biDirectionalSync = appSettings.BiDirectionalSync;
         _deleteCloudCopy = appSettings.DeleteServerCopy;
         _conflictResolutionStrategy = appSettings.ConflictResolution;
+        NetConnectionHelper.CheckUrl = appSettings.ConnectivityCheckUrl;
 
         // Create managers
         _cloudFileManager = new CloudFileManager(vaultApiClient);
@@ -254,6 +255,19 @@ public class SyncController
         // The processor is reset before any phase runs, so events left from an earlier session do
         // not mix with the new scans.
         _eventProcessor.Reset();
+
+        // Stop detaches these handlers, so they are attached again here, detached first so that
+        // the constructor's subscription is never doubled.
+        _cloudScanner.ConflictResolved -= OnScannerConflictResolved;
+        _cloudScanner.ConflictResolved += OnScannerConflictResolved;
+        _fileSystemScanner.ConflictResolved -= OnScannerConflictResolved;
+        _fileSystemScanner.ConflictResolved += OnScannerConflictResolved;
+        _cloudScanner.NetworkError -= OnNetworkError;
+        _cloudScanner.NetworkError += OnNetworkError;
+        _fileSystemScanner.NetworkError -= OnNetworkError;
+        _fileSystemScanner.NetworkError += OnNetworkError;
+        _eventProcessor.NetworkError -= OnNetworkError;
+        _eventProcessor.NetworkError += OnNetworkError;
         
         // Phases 1 and 2 always run; the flags only control phases 3 to 6. Phase 6 depends on
         // performCloudScan, so with cloud scanning off no periodic timer is created.
@@ -302,7 +316,7 @@ public class SyncController
             {
                 ActivityLog.LogDebug($"Sync Phase 1 - List local files & directories (attempt {attempt}/{StartupMaxRetries})");
                 ActivityLog.LogInfo("Sync: Phase 1 - List local files & directories");
-                await _localFileManager.ListFilesAsync(includeSubfolders: true, includeDirectories: true);
+                await _localFileManager.ListFilesAsync(forceRefresh: true, includeSubdirectories: true);
 
                 // Update cached counts for UI
                 var statsCounts = _localFileManager.Count;
@@ -636,9 +650,8 @@ public class SyncController
         // Unsubscribe from component events
         if (_cloudScanner != null)
         {
-            // Handlers are detached here but attached again only in the constructor, apart from
-            // the watcher's Error handler in phase 5. After Stop and a fresh StartAsync, conflict
-            // and network errors from the scanners and processor no longer reach this controller.
+            // Handlers are detached here; StartAsync attaches them again, and phase 5 the
+            // watcher's Error handler.
             _cloudScanner.ConflictResolved -= OnScannerConflictResolved;
             _cloudScanner.NetworkError -= OnNetworkError;
         }

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FenreRel.Core;
+using LogLevel = FenreRel.ActivityLogLevel;
 using FenreRel.Wpf.ViewModels.Base;
 
 namespace FenreRel.Wpf.ViewModels;

@@ -31,6 +31,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CurrentSyncStatus))]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     [NotifyPropertyChangedFor(nameof(StatusIndicatorColor))]
     [NotifyCanExecuteChangedFor(nameof(SyncNowCommand))]
     [NotifyCanExecuteChangedFor(nameof(PauseCommand))]
@@ -42,6 +43,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CurrentSyncStatus))]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     [NotifyPropertyChangedFor(nameof(StatusIndicatorColor))]
     [NotifyPropertyChangedFor(nameof(PauseButtonText))]
     [NotifyCanExecuteChangedFor(nameof(PauseCommand))]
@@ -49,6 +51,7 @@ public partial class SettingsViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CurrentSyncStatus))]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     [NotifyPropertyChangedFor(nameof(StatusIndicatorColor))]
     private bool _hasError;
 
@@ -63,6 +66,7 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PendingFilesText))]
     [NotifyPropertyChangedFor(nameof(CurrentSyncStatus))]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     [NotifyPropertyChangedFor(nameof(StatusIndicatorColor))]
     private int _pendingFiles;
 
@@ -104,7 +108,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// refreshed when this field is set directly.
     /// </summary>
     [ObservableProperty]
-    private ConflictResolutionStrategy _conflictResolution = ConflictResolutionStrategy.KeepNewer;
+    private ConflictResolutionStrategy _conflictResolution = ConflictResolutionStrategy.KeepNewest;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(LogInfoText))]

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FenreRel.Core;
+using FenreRel;
 using FenreRel.Wpf.ViewModels.Base;
 
 namespace FenreRel.Wpf.ViewModels;

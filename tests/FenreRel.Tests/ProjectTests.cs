@@ -1,0 +1,116 @@
+using System.Text.Json;
+
+namespace FenreRel.Tests;
+
+public class ProjectTests
+{
+    private static string Metadata(string id, string title, string description)
+        => JsonSerializer.Serialize(new ProjectMetadata { Id = id, Title = title, Description = description, Genre = "Drama" });
+
+    [Fact]
+    public async Task E7_NestedLocalFoldersBecomeNestedCloudProjectsWithTheirMetadata()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        h.WriteLocal("/Novel/project.fdm", Metadata("", "Novel", "A long story"));
+        h.WriteLocal("/Novel/Part One/scene.fdx", "<fdx/>");
+
+        await h.StartControllerAsync();
+
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudFilesAsync()).Count == 1, "scene uploaded");
+        var projects = await h.CloudProjectsAsync();
+        var novel = projects.Single(p => p.Title == "Novel");
+        var part = projects.Single(p => p.Title == "Part One");
+        Assert.Null(novel.ParentId);
+        Assert.Equal(novel.Id, part.ParentId);
+        Assert.Equal("A long story", novel.Description);
+        Assert.Equal("Drama", novel.Genre);
+        Assert.Equal(part.Id, (await h.CloudFilesAsync()).Single().ParentId);
+    }
+
+    [Fact]
+    public async Task E7_CloudProjectBecomesALocalFolderWithMetadataAndCoverArt()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var cover = await h.UploadToCloudAsync("cover.png", "png bytes");
+        var project = await h.CreateCloudProjectAsync("Screenplay");
+        project.Description = "Feature film";
+        project.Image = $"{h.BaseUrl}/public/files/{cover.Id}";
+        project = (await h.Cloud.UpdateProjectAsync(project)).Data!;
+
+        await h.StartControllerAsync();
+
+        var metadataPath = h.LocalPath("/Screenplay/project.fdm");
+        await SyncHarness.WaitUntilAsync(() => File.Exists(metadataPath), "project folder written");
+        var metadata = JsonSerializer.Deserialize<ProjectMetadata>(File.ReadAllText(metadataPath))!;
+        Assert.Equal(project.Id, metadata.Id);
+        Assert.Equal("Feature film", metadata.Description);
+        Assert.Equal(project.UpdatedAt, File.GetLastWriteTimeUtc(metadataPath));
+        Assert.Equal("png bytes", File.ReadAllText(h.LocalPath("/Screenplay/cover.art")));
+    }
+
+    [Fact]
+    public async Task E8_LocalFolderRenameRenamesTheCloudProject()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var project = await h.CreateCloudProjectAsync("Working Title");
+        await h.UploadToCloudAsync("a.fdx", "a", project.Id);
+        await h.StartControllerAsync();
+        await SyncHarness.WaitUntilAsync(() => File.Exists(h.LocalPath("/Working Title/a.fdx")), "project downloaded");
+        await Task.Delay(1500);
+
+        Directory.Move(h.LocalPath("/Working Title"), h.LocalPath("/Final Title"));
+
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudProjectsAsync()).Single().Title == "Final Title", "cloud project renamed");
+        Assert.Single(await h.CloudProjectsAsync());
+    }
+
+    [Fact]
+    public async Task E8_CloudProjectRenameRenamesTheLocalFolder()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var project = await h.CreateCloudProjectAsync("Before");
+        var controller = await h.StartControllerAsync();
+        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Before")), "project folder made");
+
+        Assert.True((await h.Cloud.RenameProjectAsync(project.Id, "After")).IsSuccess);
+        await controller.TriggerCloudScanAsync();
+
+        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/After")) && !Directory.Exists(h.LocalPath("/Before")), "local folder renamed");
+        Assert.Contains("\"After\"", File.ReadAllText(h.LocalPath("/After/project.fdm")));
+    }
+
+    [Fact]
+    public async Task E8_FolderRenamedWhileStoppedIsSeenThroughProjectFdm()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        h.Settings.BiDirectionalSync = false;
+        var project = await h.CreateCloudProjectAsync("Old Name");
+        h.WriteLocal("/New Name/project.fdm", Metadata(project.Id, "Old Name", ""));
+
+        await h.StartControllerAsync();
+
+        var renamed = Assert.Single(await h.CloudProjectsAsync());
+        Assert.Equal("New Name", renamed.Title);
+    }
+
+    [Fact]
+    public async Task E9_EditedProjectFdmUpdatesTheCloudUnlessTheCloudIsNewer()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var project = await h.CreateCloudProjectAsync("Story");
+        await h.StartControllerAsync();
+        var metadataPath = h.LocalPath("/Story/project.fdm");
+        await SyncHarness.WaitUntilAsync(() => File.Exists(metadataPath), "project.fdm written");
+        await Task.Delay(1000);
+
+        // Older than the cloud: not applied.
+        File.WriteAllText(metadataPath, Metadata(project.Id, "Story", "stale edit"));
+        File.SetLastWriteTimeUtc(metadataPath, project.UpdatedAt.AddMinutes(-5));
+        await Task.Delay(1500);
+        Assert.Equal("", (await h.CloudProjectsAsync()).Single().Description);
+
+        File.WriteAllText(metadataPath, Metadata(project.Id, "Story", "edited locally"));
+
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudProjectsAsync()).Single().Description == "edited locally", "cloud metadata updated");
+    }
+}
