@@ -28,6 +28,24 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task E7_AFolderMadeWhileWatchingBecomesAProjectUnderItsExistingParent()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var novel = await h.CreateCloudProjectAsync("Novel");
+        await h.StartControllerAsync();
+        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Novel")), "project folder made");
+
+        h.WriteLocal("/Novel/Act Two/beat.txt", "beat");
+
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudFilesAsync()).Any(f => f.Name == "beat.txt"), "file uploaded");
+        var projects = await h.CloudProjectsAsync();
+        Assert.Equal(2, projects.Count);
+        var act = projects.Single(p => p.Title == "Act Two");
+        Assert.Equal(novel.Id, act.ParentId);
+        Assert.Equal(act.Id, (await h.CloudFilesAsync()).Single(f => f.Name == "beat.txt").ParentId);
+    }
+
+    [Fact]
     public async Task E7_CloudProjectBecomesALocalFolderWithMetadataAndCoverArt()
     {
         await using var h = await SyncHarness.StartAsync();
