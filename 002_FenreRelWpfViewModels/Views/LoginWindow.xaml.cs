@@ -17,7 +17,7 @@ public partial class LoginWindow : Window
     {
         InitializeComponent();
         DataContext = _viewModel = viewModel;
-        viewModel.CloseAction = () => Dispatcher.Invoke(Close);
+        viewModel.CloseAction = () => Dispatcher.BeginInvoke(Close);
         Loaded += OnLoaded;
     }
 
