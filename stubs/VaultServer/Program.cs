@@ -12,30 +12,33 @@ public static class Program
     public static void Main(string[] args) => VaultApp.Create(args).Run();
 }
 
-public class StoredProject
+/// <summary>
+/// What projects and files share; DeletedAt set means the item is in the trash.
+/// </summary>
+public class StoredItem
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+    public DateTime? DeletedAt { get; set; }
+    public DateTime? RenamedAt { get; set; }
+}
+
+public class StoredProject : StoredItem
+{
     public string Title { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
     public string? Genre { get; set; }
     public string? Logline { get; set; }
     public string? Image { get; set; }
     public string? ParentId { get; set; }
-    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
-    public DateTime? DeletedAt { get; set; }
-    public DateTime? RenamedAt { get; set; }
     public List<string> TitleHistory { get; } = new();
 }
 
-public class StoredFile
+public class StoredFile : StoredItem
 {
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = string.Empty;
     public string? ParentId { get; set; }
     public byte[] Content { get; set; } = [];
-    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
-    public DateTime? DeletedAt { get; set; }
-    public DateTime? RenamedAt { get; set; }
     public List<string> NameHistory { get; } = new();
     public string Checksum => Convert.ToHexString(MD5.HashData(Content)).ToLowerInvariant();
 }
@@ -122,6 +125,8 @@ public static class VaultApp
         MapPages(app, vault);
         MapFiles(app, vault);
         MapProjects(app, vault);
+        MapTrash(app, vault, "/api/files", "File", id => vault.Files.GetValueOrDefault(id));
+        MapTrash(app, vault, "/api/projects", "Project", id => vault.Projects.GetValueOrDefault(id));
         return app;
     }
 
@@ -257,28 +262,6 @@ public static class VaultApp
                 return Results.Json(vault.ToJson(file));
             }
         });
-
-        app.MapDelete("/api/files/{id}", (string id) =>
-        {
-            lock (vault.Lock)
-            {
-                if (!vault.Files.TryGetValue(id, out var file))
-                    return NotFound("File");
-                file.DeletedAt ??= DateTime.UtcNow;
-                return Results.Ok(new { message = "Moved to trash." });
-            }
-        });
-
-        app.MapPost("/api/files/{id}/restore", (string id) =>
-        {
-            lock (vault.Lock)
-            {
-                if (!vault.Files.TryGetValue(id, out var file))
-                    return NotFound("File");
-                file.DeletedAt = null;
-                return Results.Ok(new { message = "Restored." });
-            }
-        });
     }
 
     private static void MapProjects(WebApplication app, VaultStore vault)
@@ -336,25 +319,31 @@ public static class VaultApp
                 return Results.Json(vault.ToJson(project));
             }
         });
+    }
 
-        app.MapDelete("/api/projects/{id}", (string id) =>
+    /// <summary>
+    /// Delete moves an item to the trash; restore takes it out again.
+    /// </summary>
+    private static void MapTrash(WebApplication app, VaultStore vault, string route, string what, Func<string, StoredItem?> find)
+    {
+        app.MapDelete(route + "/{id}", (string id) =>
         {
             lock (vault.Lock)
             {
-                if (!vault.Projects.TryGetValue(id, out var project))
-                    return NotFound("Project");
-                project.DeletedAt ??= DateTime.UtcNow;
+                if (find(id) is not { } item)
+                    return NotFound(what);
+                item.DeletedAt ??= DateTime.UtcNow;
                 return Results.Ok(new { message = "Moved to trash." });
             }
         });
 
-        app.MapPost("/api/projects/{id}/restore", (string id) =>
+        app.MapPost(route + "/{id}/restore", (string id) =>
         {
             lock (vault.Lock)
             {
-                if (!vault.Projects.TryGetValue(id, out var project))
-                    return NotFound("Project");
-                project.DeletedAt = null;
+                if (find(id) is not { } item)
+                    return NotFound(what);
+                item.DeletedAt = null;
                 return Results.Ok(new { message = "Restored." });
             }
         });

@@ -35,6 +35,8 @@ public class ProjectTests
         await h.StartControllerAsync();
         await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Novel")), "project folder made");
 
+        Directory.CreateDirectory(h.LocalPath("/Novel/Act Two"));
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudProjectsAsync()).Count == 2, "cloud project made");
         h.WriteLocal("/Novel/Act Two/beat.txt", "beat");
 
         await SyncHarness.WaitUntilAsync(async () => (await h.CloudFilesAsync()).Any(f => f.Name == "beat.txt"), "file uploaded");
