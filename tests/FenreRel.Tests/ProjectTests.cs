@@ -100,6 +100,25 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task OneWayLocalScanFollowsCloudRenamesOfFilesAndFolders()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        h.Settings.BiDirectionalSync = false;
+        var project = await h.CreateCloudProjectAsync("Draft");
+        Assert.True((await h.Cloud.RenameProjectAsync(project.Id, "Final")).IsSuccess);
+        var file = await h.UploadToCloudAsync("a.txt", "words");
+        Assert.True((await h.Cloud.RenameFileAsync(file.Id, "b.txt")).IsSuccess);
+        h.WriteLocal("/a.txt", "words", file.UpdatedAt);
+        Directory.CreateDirectory(h.LocalPath("/Draft"));
+
+        await h.StartControllerAsync();
+
+        Assert.True(File.Exists(h.LocalPath("/b.txt")) && !File.Exists(h.LocalPath("/a.txt")));
+        Assert.True(Directory.Exists(h.LocalPath("/Final")) && !Directory.Exists(h.LocalPath("/Draft")));
+        Assert.Equal(new[] { "Final" }, (await h.CloudProjectsAsync()).Select(p => p.Title));
+    }
+
+    [Fact]
     public async Task E8_FolderRenamedWhileStoppedIsSeenThroughProjectFdm()
     {
         await using var h = await SyncHarness.StartAsync();
