@@ -129,14 +129,7 @@ public class CloudProjectManager : CloudManager<CloudProject>
     public CloudProject? FindByPath(string localFolder)
     {
         var relativePath = ToCloudPath(localFolder);
-        if (string.IsNullOrEmpty(relativePath) || relativePath == "/")
-            return null;
-
-        lock (_itemsLock)
-        {
-            return _cloudItems.FirstOrDefault(p =>
-                p.FullPath != null && p.FullPath.Equals(relativePath, StringComparison.OrdinalIgnoreCase));
-        }
+        return string.IsNullOrEmpty(relativePath) || relativePath == "/" ? null : FindByCloudPath(relativePath);
     }
 
     /// <summary>

@@ -132,6 +132,12 @@ public static class VaultApp
 
     private static IResult NotFound(string what) => Results.NotFound(new { message = what + " not found." });
 
+    private static IResult FileBytes(VaultStore vault, string id)
+    {
+        lock (vault.Lock)
+            return vault.Files.TryGetValue(id, out var file) ? Results.Bytes(file.Content, "application/octet-stream") : NotFound("File");
+    }
+
     private static void MapPages(WebApplication app, VaultStore vault)
     {
         app.MapGet("/", () => Results.Text("Vault stand-in is running."));
@@ -151,11 +157,7 @@ public static class VaultApp
         });
 
         // Public link to a stored file's bytes, as used for project images.
-        app.MapGet("/public/files/{id}", (string id) =>
-        {
-            lock (vault.Lock)
-                return vault.Files.TryGetValue(id, out var file) ? Results.Bytes(file.Content, "application/octet-stream") : NotFound("File");
-        });
+        app.MapGet("/public/files/{id}", (string id) => FileBytes(vault, id));
 
         app.MapGet("/api/usage", () =>
         {
@@ -199,11 +201,7 @@ public static class VaultApp
             }
         });
 
-        app.MapGet("/api/files/{id}/download", (string id) =>
-        {
-            lock (vault.Lock)
-                return vault.Files.TryGetValue(id, out var file) ? Results.Bytes(file.Content, "application/octet-stream") : NotFound("File");
-        });
+        app.MapGet("/api/files/{id}/download", (string id) => FileBytes(vault, id));
 
         app.MapPost("/api/files", async (HttpRequest request) =>
         {
