@@ -343,9 +343,10 @@ public class CloudScanner : ScannerBase
             }
             else
             {
-                // A rename that has been applied locally ends the handling of this item, so it is
-                // not also checked for modification.
-                if (HandleRenamedFile(cloudItem, localFilePath))
+                // As in the full scan, a rename is tried only when the new name is missing locally.
+                // One that has been applied ends the handling of this item, so it is not also
+                // checked for modification.
+                if (!File.Exists(localFilePath) && HandleRenamedFile(cloudItem, localFilePath))
                 {
                     continue;
                 }
@@ -566,17 +567,19 @@ public class CloudScanner : ScannerBase
             
             ActivityLog.LogDebug($"Cloud files loaded ({_cloudFileManager.Count} files)");
 
+            // Projects go first, so a renamed folder has its new name before the files in it are
+            // looked up under their new paths.
+            if (_cloudProjectManager.GetAllPrev().Count == 0)
+                await ProcessProjectsAsync(cancellationToken); //first scan ever, just process all projects
+            else
+                await ProcessProjectChangesAsync(cancellationToken);
+
             // An empty previous snapshot means there is no baseline, so every file is compared
             // with the disk. Otherwise only changes between the two snapshots are processed.
             if (_cloudFileManager.GetAllPrev().Count == 0)
                 await ProcessFilesAsync(cancellationToken); //first scan ever, just process all files 
             else
                 await ProcessFileChangesAsync(cancellationToken); //lets find some changes
-            
-            if (_cloudProjectManager.GetAllPrev().Count == 0)
-                await ProcessProjectsAsync(cancellationToken); //first scan ever, just process all projects
-            else
-                await ProcessProjectChangesAsync(cancellationToken);
             
             // The timestamp is taken after processing, so changes made in the cloud during the
             // scan may fall before it.

@@ -418,6 +418,19 @@ namespace FenreRel
                 // Rethrown so the background task ends as cancelled; nothing is saved.
                 throw;
             }
+            catch (Exception e)
+            {
+                ErrorsEncountered++;
+                ActivityLog.LogDebug($"Error - {e.Message}");
+                ActivityLog.LogError("File Scanner: Scan failed: "+ e.Message +".");
+
+                // As in the cloud scan, a network failure is raised so sync pauses.
+                if (e is System.Net.Http.HttpRequestException || e.InnerException is System.Net.Http.HttpRequestException)
+                {
+                    RaiseNetworkError(e);
+                }
+                throw;
+            }
         }
 
         /// <summary>

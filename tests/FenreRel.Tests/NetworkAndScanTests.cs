@@ -69,6 +69,25 @@ public class NetworkAndScanTests
     }
 
     [Fact]
+    public async Task E12_LocalScanThatCannotReachTheVaultPausesSync()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        h.WriteLocal("/Novel/scene.txt", "written before the start");
+        var deadUrl = $"http://127.0.0.1:{UnusedPort()}";
+        ApiClient.CurrentEnvironmentConfig.BaseUrl = deadUrl;
+        h.Settings.ConnectivityCheckUrl = deadUrl;
+        var controller = h.CreateController();
+        var changes = new ConcurrentQueue<NetworkConnectivityChangedEventArgs>();
+        controller.NetworkConnectivityChanged += (_, e) => changes.Enqueue(e);
+
+        await controller.StartAsync();
+
+        await SyncHarness.WaitUntilAsync(() => controller.IsPausedDueToNetwork, "sync paused");
+        Assert.False(Assert.Single(changes).IsAvailable);
+        Assert.Contains(ActivityLog.GetEntries(), e => e.Level == ActivityLogLevel.Error && e.Message.StartsWith("File Scanner: Scan failed"));
+    }
+
+    [Fact]
     public async Task CloudNamesThatLeadOutsideTheVaultFolderAreSkipped()
     {
         await using var h = await SyncHarness.StartAsync();

@@ -100,6 +100,33 @@ public class ProjectTests
     }
 
     [Fact]
+    public async Task FileRenamedWithItsProjectIsMovedOnceAndLaterScansComplete()
+    {
+        await using var h = await SyncHarness.StartAsync();
+        var screenplays = await h.CreateCloudProjectAsync("Screenplays");
+        var shorts = await h.CreateCloudProjectAsync("Shorts", screenplays.Id);
+        var file = await h.UploadToCloudAsync("short1.fdx", "<fdx/>", shorts.Id);
+        var controller = await h.StartControllerAsync();
+        await SyncHarness.WaitUntilAsync(() => File.Exists(h.LocalPath("/Screenplays/Shorts/short1.fdx")), "file downloaded");
+
+        Assert.True((await h.Cloud.RenameFileAsync(file.Id, "short-one.fdx")).IsSuccess);
+        Assert.True((await h.Cloud.RenameProjectAsync(shorts.Id, "Shorts2")).IsSuccess);
+        await controller.TriggerCloudScanAsync();
+        await Task.Delay(1000);
+
+        Assert.False(Directory.Exists(h.LocalPath("/Screenplays/Shorts")));
+        Assert.Equal(new[] { "short-one.fdx" }, Directory.GetFiles(h.LocalPath("/Screenplays/Shorts2"), "*.fdx").Select(Path.GetFileName));
+
+        // A new local file under the old name is left beside the renamed one, and scans go on.
+        h.WriteLocal("/Screenplays/Shorts2/short1.fdx", "another draft");
+        var lastSync = controller.CloudScanner.LastSuccessfulCloudSync;
+        await controller.TriggerCloudScanAsync();
+
+        Assert.True(controller.CloudScanner.LastSuccessfulCloudSync > lastSync);
+        Assert.Equal("another draft", File.ReadAllText(h.LocalPath("/Screenplays/Shorts2/short1.fdx")));
+    }
+
+    [Fact]
     public async Task OneWayLocalScanFollowsCloudRenamesOfFilesAndFolders()
     {
         await using var h = await SyncHarness.StartAsync();
