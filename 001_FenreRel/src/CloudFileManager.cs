@@ -603,6 +603,13 @@ public class CloudFileManager : CloudManager<CloudFile>
                 {
                     foreach (var file in response.Data.Files)
                     {
+                        // Project objects are routed to the project manager, as AddOrUpdate does,
+                        // and never enter the file cache.
+                        if (file.ObjectType == "project")
+                        {
+                            AddOrUpdate(file);
+                            continue;
+                        }
                         // FullPath is filled in before the file enters the cache because
                         // FindByPath and FindByOldPath match against it. Until SetProjectManager
                         // has been called, GetFullPath returns only "/" plus the name.
@@ -615,8 +622,8 @@ public class CloudFileManager : CloudManager<CloudFile>
             
             PersistToDatabase();
                       
-            // This reads _cloudItems outside the lock after PersistToDatabase has finished.
-            return new List<CloudFile>(_cloudItems);
+            // The copy is taken under the lock after PersistToDatabase has finished.
+            return GetAll();
         }
         catch (Exception ex)
         {

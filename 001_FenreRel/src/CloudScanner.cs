@@ -12,6 +12,7 @@ public class CloudScanner : ScannerBase
 {
     private readonly string _localBasePath;
     private bool _forceRefresh = false;
+    private const int ProjectListMaxAttempts = 3;
 
     public CloudScanner(CloudFileManager cloudFileManager, CloudProjectManager cloudProjectManager,
         LocalFileManager localFileManager,FileEventProcessor eventProcessor,
@@ -274,10 +275,9 @@ public class CloudScanner : ScannerBase
                 {
 
                     // Builds the pre-rename path by swapping the current title for the previous
-                    // entry in the title history (the second to last). The swap applies to every
-                    // occurrence of the title anywhere in the full local path, not only to the
-                    // last segment.
-                    string oldLocalFilePath = localFilePath.Replace(cloudProject.Title, cloudProject.TitleHistory[^2].Title);
+                    // entry in the title history (the second to last). Only the last segment of
+                    // the full local path is swapped.
+                    string oldLocalFilePath = Path.Combine(Path.GetDirectoryName(localFilePath)!, cloudProject.TitleHistory[^2].Title);
                     if (HandleRenamedProject(oldLocalFilePath, localFilePath, cloudProject))
                     {
                         continue;
@@ -473,9 +473,8 @@ public class CloudScanner : ScannerBase
                 {
 
                     // Same pre-rename path rule as the full scan: the previous title is the second
-                    // to last history entry, and every occurrence of the current title in the path
-                    // is swapped for it.
-                    string oldLocalFilePath = localFilePath.Replace(cloudProject.Title, cloudProject.TitleHistory[^2].Title);
+                    // to last history entry, and it takes the place of the last path segment.
+                    string oldLocalFilePath = Path.Combine(Path.GetDirectoryName(localFilePath)!, cloudProject.TitleHistory[^2].Title);
                     if (HandleRenamedProject(oldLocalFilePath, localFilePath, cloudProject))
                     {
                         continue;
@@ -647,10 +646,13 @@ public class CloudScanner : ScannerBase
         foreach (CloudProject project in projects)
         {
             // Each project's file list is requested again until it returns without errors, waiting
-            // 60 seconds between attempts. The loop has no retry limit and only cancellation or a
-            // 4xx error ends it early.
+            // 60 seconds between attempts. After ProjectListMaxAttempts failed attempts the project
+            // is counted as an error and left for the next scan; cancellation or a 4xx error ends
+            // the loop early.
+            int attempt = 0;
             do
             {
+                attempt++;
                 // The error count is reset before every attempt, so the loop condition reflects
                 // only the latest request.
                 _cloudFileManager.ResetListErrorCount();
@@ -660,6 +662,13 @@ public class CloudScanner : ScannerBase
                 {
                     ActivityLog.LogError($"Cloud: Failed to list files for project '{project.Title}' - client error (4xx). Aborting.");
                     return;
+                }
+
+                if (_cloudFileManager.ListErrorCount > 0 && attempt >= ProjectListMaxAttempts)
+                {
+                    ErrorsEncountered++;
+                    ActivityLog.LogError($"Cloud: Failed to list files for project '{project.Title}' after {attempt} attempts.");
+                    break;
                 }
 
                 if (_cloudFileManager.ListErrorCount > 0)
@@ -799,10 +808,9 @@ public class CloudScanner : ScannerBase
         if (cloudFile.NameHistory == null || cloudFile.NameHistory.Length <= 1)
             return false;
 
-        // The previous name is the second to last history entry. Every occurrence of the current
-        // name in the full local path is replaced, so a folder segment holding the same text
-        // changes too.
-        string oldLocalFilePath = localFilePath.Replace(cloudFile.Name, cloudFile.NameHistory[^2].Name);
+        // The previous name is the second to last history entry. Only the file name at the end of
+        // the full local path is replaced; folder segments holding the same text stay.
+        string oldLocalFilePath = Path.Combine(Path.GetDirectoryName(localFilePath)!, cloudFile.NameHistory[^2].Name);
         if (!IsWithinLocalBasePath(oldLocalFilePath) || !IsWithinLocalBasePath(localFilePath))
             return false;
 

@@ -145,9 +145,9 @@ public class FaultTolerantConverter<T> : JsonConverter<T> where T : new()
 
         foreach (var converter in options.Converters)
         {
-            // Only a direct FaultTolerantConverter<T> is removed; a factory that produces it would
-            // still be copied.
-            if (converter is not FaultTolerantConverter<T>)
+            // A direct FaultTolerantConverter<T> and the factory that produces it are both left
+            // out, so the strict write never comes back here.
+            if (converter is not FaultTolerantConverter<T> and not FaultTolerantConverterFactory)
             {
                 newOptions.Converters.Add(converter);
             }

@@ -17,8 +17,8 @@ public class FileEventProcessor
     private readonly object _rateLimitLock = new();
     private DateTime _lastProcessedTime;
 
-    // Track enqueued events to skip duplicate downloads
-    private readonly HashSet<(string TargetPath, FileSyncAction? Action)> _pendingEvents = new();
+    // Track enqueued events to skip duplicate downloads; a delete never shares a key with a change
+    private readonly HashSet<(string TargetPath, FileSyncAction? Action, bool IsDelete)> _pendingEvents = new();
     private readonly object _pendingEventsLock = new();
 
     private readonly CloudFileManager _cloudFileManager;
@@ -59,7 +59,7 @@ public class FileEventProcessor
     public bool EnqueueEvent(FileEventItem item)
     {
         // Generate event key
-        var eventKey = (item.FullPath, item.SyncAction);
+        var eventKey = (item.FullPath, item.SyncAction, item.EventType == FileSystemEventType.Deleted);
         
         // Check if event already enqueued
         lock (_pendingEventsLock)
@@ -238,9 +238,14 @@ public class FileEventProcessor
             case FileSyncAction.Upload:
                 if (item.FullPath != null)
                 {
-                    // Upload failures are not caught here; they reach the loop's handlers, which
-                    // are what raise NetworkError.
-                    await _cloudFileManager.UploadAsync(item.CloudFile, item.FullPath, cancellationToken);
+                    // Upload exceptions are not caught here; they reach the loop's handlers, which
+                    // are what raise NetworkError. A refused upload is logged as failed.
+                    var uploadResponse = await _cloudFileManager.UploadAsync(item.CloudFile, item.FullPath, cancellationToken);
+                    if (!uploadResponse.IsSuccess)
+                    {
+                        ActivityLog.LogDebug("Error - upload failed: " + uploadResponse.ErrorMessage);
+                        return;
+                    }
                 }
                 break;
 
@@ -480,7 +485,7 @@ public class FileEventProcessor
                 if (_eventQueue.TryDequeue(out var item))
                 {
                     // Remove from pending events tracker before processing
-                    var eventKey = (item.FullPath, item.SyncAction);
+                    var eventKey = (item.FullPath, item.SyncAction, item.EventType == FileSystemEventType.Deleted);
                     lock (_pendingEventsLock)
                     {
                         // Removed before processing, so an event for the same path arriving
@@ -488,8 +493,17 @@ public class FileEventProcessor
                         _pendingEvents.Remove(eventKey);
                     }
                     
-                    // Apply rate limiting: wait if needed to maintain max events per second
-                    await ApplyRateLimitAsync(cancellationToken);
+                    // Apply rate limiting: wait if needed to maintain max events per second. An
+                    // item whose wait is cut short by Stop goes back on the queue for the next Start.
+                    try
+                    {
+                        await ApplyRateLimitAsync(cancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        EnqueueEvent(item);
+                        throw;
+                    }
 
                     await ProcessEventAsync(item, cancellationToken);
 

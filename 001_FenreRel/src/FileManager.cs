@@ -18,12 +18,11 @@ public class FileListResult
 {
     public string Path { get; set; } = string.Empty;
     /// <summary>
-    /// Every instance starts with the same static list, so adding to Files on one result changes
-    /// all the others that have not replaced it.
+    /// Every instance starts with a list of its own, so adding to Files on one result leaves the
+    /// others alone.
     /// </summary>
-    public List<CloudFile> Files { get; set; } = cloudFiles;
+    public List<CloudFile> Files { get; set; } = [];
     public int TotalCount { get; set; }
-    private static readonly List<CloudFile> cloudFiles = [];
 }
 
 /// <summary>

@@ -291,8 +291,8 @@ namespace FenreRel
 
         /// <summary>
         /// For each subfolder, makes sure a cloud project exists or follows a rename, then
-        /// recurses. The recursion happens after this project step, so a moved folder is scanned
-        /// under its old path, whose recursive errors are caught and counted.
+        /// recurses. The recursion happens after this project step, so a folder moved to its cloud
+        /// name is scanned under that new path.
         /// </summary>
         private async Task ProcessSubInDirectoryAsync(
             string directoryPath,
@@ -305,6 +305,7 @@ namespace FenreRel
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     DirectoriesScanned++;
+                    var scanPath = dir;
 
                     // DECISION POINT: Does project exist in our database?
                     CloudProject? project = _cloudProjectManager.FindByPath(dir);
@@ -322,6 +323,7 @@ namespace FenreRel
                                 ActivityLog.LogInfo($"File Scanner: {newLocalFilePath} was renamed from {dir}");
                                 ActivityLog.LogDebug($"Renamed in cloud: was {dir}, now {newLocalFilePath}");
                                 Directory.Move(dir, newLocalFilePath);
+                                scanPath = newLocalFilePath;
                             }
                             else
                             {
@@ -347,7 +349,7 @@ namespace FenreRel
                             }
                         }
                     }
-                    await ScanDirectoryRecursiveAsync(dir, cancellationToken);
+                    await ScanDirectoryRecursiveAsync(scanPath, cancellationToken);
                 }
             }
             catch (UnauthorizedAccessException ex)

@@ -59,8 +59,8 @@ namespace FenreRel
         public int TotalLocalFiles
         {
             get => _totalLocalFiles;
-            // Raises TotalLocalFilesChanged only when the value actually changes; the ++ and -- on
-            // this property from watcher and task threads are not atomic.
+            // Raises TotalLocalFilesChanged only when the value actually changes; the watcher and
+            // task threads count through Interlocked instead, so no update is lost.
             set
             {
                 if (_totalLocalFiles != value)
@@ -276,7 +276,8 @@ namespace FenreRel
 
             // The count rises before the debounce, so a file created and deleted quickly still
             // nets out through OnDeleted.
-            TotalLocalFiles++;
+            Interlocked.Increment(ref _totalLocalFiles);
+            TotalLocalFilesChanged?.Invoke(this, EventArgs.Empty);
             AddFileToCache?.Invoke(e.FullPath);
             DebounceEnqueue(FileSystemEventType.Created, e.FullPath);
         }
@@ -371,7 +372,8 @@ namespace FenreRel
                 }
 
                 // File actually deleted
-                TotalLocalFiles--;
+                Interlocked.Decrement(ref _totalLocalFiles);
+                TotalLocalFilesChanged?.Invoke(this, EventArgs.Empty);
                 ActivityLog.LogDebug($"File deleted, TotalLocalFiles: {TotalLocalFiles}");
 
                 // Check policy
@@ -447,9 +449,9 @@ namespace FenreRel
                 try
                 {
                     await Task.Delay(_debounceDelayMs, cts.Token);
-                    // Removes whatever entry is stored under the path, which may be a newer source
-                    // if one replaced this one after the delay ended.
-                    _debounceTimers.TryRemove(fullPath, out _);
+                    // Removes the entry only while it is still this source, so a newer one that
+                    // replaced it after the delay ended stays and can still be cancelled.
+                    _debounceTimers.TryRemove(new KeyValuePair<string, CancellationTokenSource>(fullPath, cts));
                     _eventProcessor.EnqueueEvent(FileEventItem.CreateLocalFileItem(eventType, fullPath));
                     ActivityLog.LogDebug($"Debounce completed, enqueued {eventType} for: {fullPath}");
                 }

@@ -142,9 +142,9 @@ public class LocalFileManager
     {
         lock (_localFilesLock)
         {
-            // List.Remove compares case-sensitively, unlike the adds, so a path that differs only
-            // in case stays in the cache.
-            var result = _localFiles.Remove(path);
+            // The match ignores case, as the adds do, so a path that differs only in case is
+            // removed too.
+            var result = _localFiles.RemoveAll(f => string.Equals(f, path, StringComparison.OrdinalIgnoreCase)) > 0;
             if (result)
             {
                 ActivityLog.LogDebug($"Removed file from cache: {path}");
@@ -224,7 +224,7 @@ public class LocalFileManager
             ActivityLog.LogDebug($"Successfully compared files, identical: {areIdentical}");
             return areIdentical;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             ActivityLog.LogDebug("Error - " + ex.Message);
             return false;
@@ -644,6 +644,7 @@ public class LocalFileManager
         // Cache is invalid or refresh is forced - get fresh data
         try
         {
+            List<string> files;
             // Lock the entire operation to ensure thread safety
             lock (_localFilesLock)
             {
@@ -661,10 +662,11 @@ public class LocalFileManager
                 // Stored in UTC, and set only after both lists have been filled, so a partial scan
                 // is never reported as cached.
                 _latestScanTimestamp = DateTime.UtcNow;
+                files = new List<string>(_localFiles);
             }
-            ActivityLog.LogDebug($"Successfully found {_localFiles.Count} allowed files in {_localBasePath}");
-            // Unlike the cached path, this returns the cache list itself rather than a copy.
-            return _localFiles;
+            ActivityLog.LogDebug($"Successfully found {files.Count} allowed files in {_localBasePath}");
+            // As on the cached path, a copy taken under the lock is returned, not the cache list.
+            return files;
         }
         catch (Exception ex)
         {

@@ -441,9 +441,8 @@ public class SyncController
                 _cloudScanner.Start(forceRefresh: false, _deleteCloudCopy, _biDirectionalSync);
 
                 // The total is read once before the scan, so progress can go past it if the scan
-                // adds files. The progress count also includes projects, while the total counts
-                // files only.
-                int totalCloudFiles = _cloudFileManager.Count;
+                // adds files. Like the progress count, it covers files and projects.
+                int totalCloudFiles = _cloudFileManager.Count + _cloudProjectManager.Count;
                 int lastReportedProgress = -1;
 
                 // The scanner runs on its own, and this loop polls it every 200 ms. An update is
@@ -646,6 +645,9 @@ public class SyncController
             _connectivityCheckTimer = null;
             ActivityLog.LogDebug("Connectivity check timer stopped");
         }
+        // A network pause ends with its timer, so the next StartAsync begins unpaused.
+        _isPausedDueToNetwork = false;
+        _isNetworkAvailable = true;
         
         // Unsubscribe from component events
         if (_cloudScanner != null)
@@ -860,15 +862,17 @@ public class SyncController
         _conflictsResolvedInCurrentScan = 0;
         OnScanPhaseChanged(new ScanPhaseChangedEventArgs(SyncPhase.CloudScanStarting, 0, 0, 0, "Scanning for cloud changes...", 0));
         _cloudScanner.Start(forceRefresh: true, _deleteCloudCopy, _biDirectionalSync);
+        // Stop replaces _shutdownCts, so this scan watches the token it started under.
+        var shutdownToken = _shutdownCts.Token;
         
         // Wait for scan to complete (or until shutdown)
-        while (_cloudScanner.IsRunning && !_shutdownCts.IsCancellationRequested)
+        while (_cloudScanner.IsRunning && !shutdownToken.IsCancellationRequested)
         {
             await Task.Delay(200);
         }
         // On shutdown the counts and the completed event are skipped, so the UI never reports a
         // scan that was cut short as finished.
-        if (!_shutdownCts.IsCancellationRequested)
+        if (!shutdownToken.IsCancellationRequested)
         {
             // Update cached counts for UI after scan completes
             _totalCloudFiles = _cloudFileManager.Count;
@@ -969,25 +973,27 @@ public class SyncController
             _conflictsResolvedInCurrentScan = 0;
             OnScanPhaseChanged(new ScanPhaseChangedEventArgs(SyncPhase.PeriodicCloudScanStarting, 0, 0, 0, "Checking for cloud updates...", 0));
             _cloudScanner.Start(true, _deleteCloudCopy, _biDirectionalSync);
+            // Stop replaces _shutdownCts, so this scan watches the token it started under.
+            var shutdownToken = _shutdownCts.Token;
             int totalFiles = _cloudFileManager.Count;
             int totalProjects = _cloudProjectManager.Count;
             int lastReported = -1;
 
             // The loop also exits on shutdown, so a periodic scan does not keep the callback alive
             // after Stop.
-            while (_cloudScanner.IsRunning && !_shutdownCts.IsCancellationRequested)
+            while (_cloudScanner.IsRunning && !shutdownToken.IsCancellationRequested)
             {
                 int currentScanned = _cloudScanner.FilesScanned + _cloudScanner.ProjectScanned;
                 if (currentScanned != lastReported)
                 {
                     lastReported = currentScanned;
-                    OnScanProgressChanged(new ScanProgressEventArgs(SyncPhase.PeriodicCloudScanStarting, currentScanned, totalFiles, _cloudScanner.FilesEnqueued));
+                    OnScanProgressChanged(new ScanProgressEventArgs(SyncPhase.PeriodicCloudScanStarting, currentScanned, totalFiles + totalProjects, _cloudScanner.FilesEnqueued));
                 }
                 await Task.Delay(200);
             }
 
             // Exit early if shutdown was requested
-            if (_shutdownCts.IsCancellationRequested)
+            if (shutdownToken.IsCancellationRequested)
             {
                 ActivityLog.LogDebug("SyncController.OnCloudScanTimerElapsed: Shutdown requested, exiting early");
                 return;

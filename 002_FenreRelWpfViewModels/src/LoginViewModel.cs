@@ -138,8 +138,9 @@ namespace FenreRel.Wpf.ViewModels
                     return false;
                 }
 
-                // Parse the JSON result
-                var tokens = JsonSerializer.Deserialize<Dictionary<string, string>>(result);
+                // Parse the JSON result. The script returns a JSON string, which the host encodes
+                // once more, so the outer string is unwrapped first.
+                var tokens = JsonSerializer.Deserialize<Dictionary<string, string>>(JsonSerializer.Deserialize<string>(result)!);
 
                 if (tokens != null && tokens.TryGetValue("token", out string? token) && !string.IsNullOrEmpty(token))
                 {

@@ -104,10 +104,11 @@ public partial class SettingsViewModel : ViewModelBase
     private bool _biDirectionalSync;
 
     /// <summary>
-    /// ConflictResolutionIndex has no change notification of its own, so the ComboBox is not
-    /// refreshed when this field is set directly.
+    /// ConflictResolutionIndex is notified along with this field, so the ComboBox follows a
+    /// strategy set in code.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ConflictResolutionIndex))]
     private ConflictResolutionStrategy _conflictResolution = ConflictResolutionStrategy.KeepNewest;
 
     [ObservableProperty]
@@ -398,8 +399,9 @@ public partial class SettingsViewModel : ViewModelBase
         _usageUpdateTimer.Tick += OnUsageUpdateTimerTick;
         _usageUpdateTimer.Start();
 
-        // Request initial usage data
-        UsageDataRequested?.Invoke(this, EventArgs.Empty);
+        // Request initial usage data once the constructor has returned, so the handlers attached
+        // after it hear the request.
+        Dispatcher.CurrentDispatcher.BeginInvoke(() => UsageDataRequested?.Invoke(this, EventArgs.Empty));
     }
 
     private void OnStatusUpdateTimerTick(object? sender, EventArgs e)

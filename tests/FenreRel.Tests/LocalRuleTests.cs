@@ -81,6 +81,7 @@ public class LocalRuleTests
         Assert.Equal(0, file.FileSize);
         Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), file.UpdatedAt);
         Assert.Equal("a.fdx", Assert.Single(file.NameHistory!).Name);
+        Assert.Contains("\"name\":\"a.fdx\"", JsonSerializer.Serialize(file, ApiClient.JsonOptions));
 
         var trash = JsonSerializer.Deserialize<TrashListResult>(
             """{"items":[{"id":"t1","trashedAt":null,"targetType":"project","target":{"id":"p1","title":"Old","updatedAt":7}},{"id":"t2","target":{"id":"f2","name":"b.txt"}}],"totalCount":2}""",
@@ -111,12 +112,23 @@ public class LocalRuleTests
         Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Upload)));
         Assert.False(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Changed, path, null, FileSyncAction.Upload)));
         Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Download)));
-        Assert.Equal(2, processor.QueueSize);
+        // A delete queued behind a change of the same file is kept.
+        Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Changed, path)));
+        Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Deleted, path)));
+        Assert.Equal(4, processor.QueueSize);
 
         processor.Reset();
         Assert.Equal(0, processor.QueueSize);
         Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Update)));
         processor.Stop();
+
+        // An item dequeued but still waiting out the rate limit when Stop comes is kept for Start.
+        var slow = new FileEventProcessor(new CloudFileManager(api), new CloudProjectManager(api, h.Settings), new LocalFileManager(h.VaultPath), h.Settings, 1);
+        slow.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Update));
+        slow.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Download));
+        await SyncHarness.WaitUntilAsync(() => slow.QueueSize == 0, "second item dequeued");
+        slow.Stop();
+        Assert.Equal(FileSyncAction.Download, Assert.Single(slow.GetQueueItems()).SyncAction);
     }
 
     [Fact]

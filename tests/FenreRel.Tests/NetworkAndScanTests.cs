@@ -27,6 +27,13 @@ public class NetworkAndScanTests
 
         Assert.Equal(new[] { SyncPhase.CloudScanStarting, SyncPhase.CloudScanCompleted }, phases);
         await SyncHarness.WaitUntilAsync(() => File.Exists(h.LocalPath("/later.txt")), "file downloaded by the on-demand scan");
+
+        // A scan cut short by Stop is not reported as completed.
+        phases.Clear();
+        var scan = controller.TriggerCloudScanAsync();
+        controller.Stop();
+        await scan;
+        Assert.Equal(new[] { SyncPhase.CloudScanStarting }, phases);
     }
 
     [Fact]
@@ -85,6 +92,13 @@ public class NetworkAndScanTests
         await SyncHarness.WaitUntilAsync(() => controller.IsPausedDueToNetwork, "sync paused");
         Assert.False(Assert.Single(changes).IsAvailable);
         Assert.Contains(ActivityLog.GetEntries(), e => e.Level == ActivityLogLevel.Error && e.Message.StartsWith("File Scanner: Scan failed"));
+
+        // Stop ends the pause, and a new start syncs again.
+        ApiClient.CurrentEnvironmentConfig.BaseUrl = h.BaseUrl;
+        controller.Stop();
+        await controller.StartAsync();
+        Assert.False(controller.IsPausedDueToNetwork);
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudFilesAsync()).Any(f => f.Name == "scene.txt"), "file uploaded after the new start");
     }
 
     [Fact]

@@ -88,15 +88,23 @@ public class ProjectTests
     public async Task E8_CloudProjectRenameRenamesTheLocalFolder()
     {
         await using var h = await SyncHarness.StartAsync();
-        var project = await h.CreateCloudProjectAsync("Before");
+        var parent = await h.CreateCloudProjectAsync("Act One");
+        var project = await h.CreateCloudProjectAsync("Before", parent.Id);
         var controller = await h.StartControllerAsync();
-        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Before")), "project folder made");
+        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Act One/Before")), "project folder made");
 
-        Assert.True((await h.Cloud.RenameProjectAsync(project.Id, "After")).IsSuccess);
+        // The new title also stands in the parent's title.
+        Assert.True((await h.Cloud.RenameProjectAsync(project.Id, "Act")).IsSuccess);
         await controller.TriggerCloudScanAsync();
 
-        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/After")) && !Directory.Exists(h.LocalPath("/Before")), "local folder renamed");
-        Assert.Contains("\"After\"", File.ReadAllText(h.LocalPath("/After/project.fdm")));
+        await SyncHarness.WaitUntilAsync(() => Directory.Exists(h.LocalPath("/Act One/Act")) && !Directory.Exists(h.LocalPath("/Act One/Before")), "local folder renamed");
+        Assert.Contains("\"Act\"", File.ReadAllText(h.LocalPath("/Act One/Act/project.fdm")));
+
+        // A rename seen by the first scan of a new start.
+        controller.Stop();
+        Assert.True((await h.Cloud.RenameProjectAsync(project.Id, "One")).IsSuccess);
+        await controller.StartAsync();
+        Assert.True(Directory.Exists(h.LocalPath("/Act One/One")) && !Directory.Exists(h.LocalPath("/Act One/Act")));
     }
 
     [Fact]
@@ -136,13 +144,16 @@ public class ProjectTests
         var file = await h.UploadToCloudAsync("a.txt", "words");
         Assert.True((await h.Cloud.RenameFileAsync(file.Id, "b.txt")).IsSuccess);
         h.WriteLocal("/a.txt", "words", file.UpdatedAt);
-        Directory.CreateDirectory(h.LocalPath("/Draft"));
+        h.WriteLocal("/Draft/scene.txt", "scene");
 
-        await h.StartControllerAsync();
+        var controller = await h.StartControllerAsync();
 
         Assert.True(File.Exists(h.LocalPath("/b.txt")) && !File.Exists(h.LocalPath("/a.txt")));
         Assert.True(Directory.Exists(h.LocalPath("/Final")) && !Directory.Exists(h.LocalPath("/Draft")));
         Assert.Equal(new[] { "Final" }, (await h.CloudProjectsAsync()).Select(p => p.Title));
+        // The moved folder is scanned under its new name.
+        Assert.Equal(0, controller.LocalScanner.ErrorsEncountered);
+        await SyncHarness.WaitUntilAsync(async () => (await h.CloudFilesAsync()).Any(f => f.Name == "scene.txt" && f.ParentId == project.Id), "file in the moved folder uploaded");
     }
 
     [Fact]
