@@ -59,7 +59,7 @@ public class FileEventProcessor
     public bool EnqueueEvent(FileEventItem item)
     {
         // Generate event key
-        var eventKey = (item.FullPath, item.SyncAction, item.EventType == FileSystemEventType.Deleted);
+        var eventKey = EventKey(item);
         
         // Check if event already enqueued
         lock (_pendingEventsLock)
@@ -81,6 +81,12 @@ public class FileEventProcessor
         QueueItemAdded?.Invoke(this, EventArgs.Empty);
         return true;
     }
+
+    /// <summary>
+    /// The key under which an item is tracked while queued; a delete never shares it with a change.
+    /// </summary>
+    private static (string TargetPath, FileSyncAction? Action, bool IsDelete) EventKey(FileEventItem item)
+        => (item.FullPath, item.SyncAction, item.EventType == FileSystemEventType.Deleted);
 
     public int MaxEventsPerSecond => _maxEventsPerSecond;
 
@@ -485,7 +491,7 @@ public class FileEventProcessor
                 if (_eventQueue.TryDequeue(out var item))
                 {
                     // Remove from pending events tracker before processing
-                    var eventKey = (item.FullPath, item.SyncAction, item.EventType == FileSystemEventType.Deleted);
+                    var eventKey = EventKey(item);
                     lock (_pendingEventsLock)
                     {
                         // Removed before processing, so an event for the same path arriving
