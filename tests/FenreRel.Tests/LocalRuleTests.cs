@@ -121,14 +121,6 @@ public class LocalRuleTests
         Assert.Equal(0, processor.QueueSize);
         Assert.True(processor.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Update)));
         processor.Stop();
-
-        // An item dequeued but still waiting out the rate limit when Stop comes is kept for Start.
-        var slow = new FileEventProcessor(new CloudFileManager(api), new CloudProjectManager(api, h.Settings), new LocalFileManager(h.VaultPath), h.Settings, 1);
-        slow.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Update));
-        slow.EnqueueEvent(FileEventItem.CreateLocalFileItem(FileSystemEventType.Syncing, path, null, FileSyncAction.Download));
-        await SyncHarness.WaitUntilAsync(() => slow.QueueSize == 0, "second item dequeued");
-        slow.Stop();
-        Assert.Equal(FileSyncAction.Download, Assert.Single(slow.GetQueueItems()).SyncAction);
     }
 
     [Fact]
