@@ -158,15 +158,15 @@ public class CloudScanner : ScannerBase
                         {
                             if (_biDirectionalSync)
                             {
-                                int num = 0;
+                                int counter = 0;
                                 string newLocalFilePath;
                                 // Finds the first free suffix by counting up from 1. For example,
                                 // with "draft.fdx-1" present, the local copy becomes
                                 // "draft.fdx-2". The suffix goes after the extension.
                                 do
                                 {
-                                    num++;
-                                    newLocalFilePath = localFilePath + $"-{num}";
+                                    counter++;
+                                    newLocalFilePath = localFilePath + $"-{counter}";
                                 } while (File.Exists(newLocalFilePath));
 
                                 // The local copy must be moved aside before the download is
@@ -713,14 +713,14 @@ public class CloudScanner : ScannerBase
             
             // A failure to enqueue is counted as an error and swallowed, so the scan continues
             // with the next file.
-            FileEventItem evnt = FileEventItem.CreateCloudFileItem(
+            FileEventItem fileEvent = FileEventItem.CreateCloudFileItem(
                 FileSystemEventType.Syncing,
                 filePath,
                 null,
                  action,
                 cloudFile);
 
-            _eventProcessor.EnqueueEvent(evnt);
+            _eventProcessor.EnqueueEvent(fileEvent);
         }
         catch (Exception ex)
         {

@@ -310,16 +310,16 @@ public class FileEventProcessor
                 return;
             }
 
-            var status = await _cloudProjectManager.CreateByFilePath(item.FullPath);
+            var createdProjectIds = await _cloudProjectManager.CreateByFilePath(item.FullPath);
 
-            if (status == null || status.Count == 0)
+            if (createdProjectIds == null || createdProjectIds.Count == 0)
             {
                 ActivityLog.LogDebug("Error processing project creation '" + fileName + "'");
                 return;
             }
 
             // The leaf of the path is the newest project - update its metadata from project.fdm
-            var leafProjectId = status.Last();
+            var leafProjectId = createdProjectIds.Last();
             await _cloudProjectManager.UpdateProjectFromMetadataFileAsync(item.FullPath, leafProjectId, cancellationToken);
         }
         catch (Exception ex)

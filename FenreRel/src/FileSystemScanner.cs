@@ -111,9 +111,9 @@ namespace FenreRel
         }
 
         /// <summary>
-        /// Handles the files of one folder only; subfolders are left to ProcessSubInDirectoryAsync.
-        /// Access and IO errors end this folder's pass and are counted, leaving the rest of the
-        /// scan running.
+        /// Handles the files of one folder only; subfolders are left to
+        /// ProcessSubdirectoriesInDirectoryAsync. Access and IO errors end this folder's pass and
+        /// are counted, leaving the rest of the scan running.
         /// </summary>
         private async Task ProcessFilesInDirectoryAsync(
             string directoryPath,
@@ -140,17 +140,17 @@ namespace FenreRel
                     if (cloudFile == null)
                     {
                         // File doesn't exist in database: Check for a rename
-                        var cloudFileOldName = _cloudFileManager.FindByOldPath(filePath);
-                        if (cloudFileOldName != null)
+                        var renamedCloudFile = _cloudFileManager.FindByOldPath(filePath);
+                        if (renamedCloudFile != null)
                         {
                             // File was renamed in the cloud > Rename locally
-                            string newLocalFilePath = Path.Combine(directoryPath, cloudFileOldName.Name);
+                            string newLocalFilePath = Path.Combine(directoryPath, renamedCloudFile.Name);
                             // The cloud name is joined onto a local path, so reject any result
                             // that would leave this folder before moving anything.
                             if (!IsDirectChildPath(directoryPath, newLocalFilePath))
                             {
                                 ErrorsEncountered++;
-                                ActivityLog.LogDebug($"Error - Cloud name '{cloudFileOldName.Name}' for {filePath} does not resolve inside {directoryPath}");
+                                ActivityLog.LogDebug($"Error - Cloud name '{renamedCloudFile.Name}' for {filePath} does not resolve inside {directoryPath}");
                                 continue;
                             }
                             ActivityLog.LogInfo($"File Scanner: {newLocalFilePath} was renamed from {filePath}");
@@ -294,7 +294,7 @@ namespace FenreRel
         /// recurses. The recursion happens after this project step, so a folder moved to its cloud
         /// name is scanned under that new path.
         /// </summary>
-        private async Task ProcessSubInDirectoryAsync(
+        private async Task ProcessSubdirectoriesInDirectoryAsync(
             string directoryPath,
             CancellationToken cancellationToken)
         {
@@ -311,11 +311,11 @@ namespace FenreRel
                     CloudProject? project = _cloudProjectManager.FindByPath(dir);
                     if (project == null) {
                         // Project doesn't exist in database: Check for a rename
-                        var projectOldName = _cloudProjectManager.FindByOldPath(dir);
-                        if (projectOldName != null)
+                        var renamedProject = _cloudProjectManager.FindByOldPath(dir);
+                        if (renamedProject != null)
                         {
                             // Project was renamed in the cloud > Rename locally
-                            string newLocalFilePath = Path.Combine(directoryPath, projectOldName.Title);
+                            string newLocalFilePath = Path.Combine(directoryPath, renamedProject.Title);
                             // The project title is treated like a file name: if it would resolve
                             // outside this folder, no move happens.
                             if (IsDirectChildPath(directoryPath, newLocalFilePath))
@@ -328,7 +328,7 @@ namespace FenreRel
                             else
                             {
                                 ErrorsEncountered++;
-                                ActivityLog.LogDebug($"Error - Cloud title '{projectOldName.Title}' for {dir} does not resolve inside {directoryPath}");
+                                ActivityLog.LogDebug($"Error - Cloud title '{renamedProject.Title}' for {dir} does not resolve inside {directoryPath}");
                             }
                         }
                         else if (await _cloudProjectManager.TryRenameFromMetadataFileAsync(dir, cancellationToken))
@@ -448,7 +448,7 @@ namespace FenreRel
             try
             {
                 await ProcessFilesInDirectoryAsync(directoryPath, cancellationToken);
-                await ProcessSubInDirectoryAsync(directoryPath, cancellationToken);
+                await ProcessSubdirectoriesInDirectoryAsync(directoryPath, cancellationToken);
                 
             }
             catch (UnauthorizedAccessException ex)

@@ -529,8 +529,8 @@ namespace FenreRel
                         return;
                     }
 
-                    var status = await _cloudProjectManager.CreateByFilePath(directoryPath);
-                    if (status == null || status.Count == 0)
+                    var createdProjectIds = await _cloudProjectManager.CreateByFilePath(directoryPath);
+                    if (createdProjectIds == null || createdProjectIds.Count == 0)
                     {
                         ActivityLog.LogDebug($"Error processing project creation for: {directoryPath}");
                         return;
@@ -539,7 +539,7 @@ namespace FenreRel
                     ActivityLog.LogInfo($"Watcher: Created cloud project for directory: {Path.GetFileName(directoryPath)}");
 
                     // At this point we know CreateByFilePath returned non-null and non-empty
-                    var leafProjectId = status[^1];
+                    var leafProjectId = createdProjectIds[^1];
 
                     await _cloudProjectManager.UpdateProjectFromMetadataFileAsync(directoryPath, leafProjectId);
                 }
