@@ -54,7 +54,7 @@ public partial class RecentActivityViewModel : ViewModelBase
     /// <summary>
     /// Gets the maximum number of entries to keep.
     /// </summary>
-    public static int MaxEntries => 5000;
+    public static int MaxEntries => ActivityLog.MaxEntries;
 
     /// <summary>
     /// Gets or sets the action to close the window.

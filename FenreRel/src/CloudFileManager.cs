@@ -108,8 +108,7 @@ public class CloudFileManager : CloudManager<CloudFile>
     /// </summary>
     public void AddFailedItem(CloudFile cloudFile, string localPath, FileSyncAction action, string errorMessage)
     {
-        var item = FailedItem.FromCloudFile(cloudFile, localPath, action, errorMessage);
-        AddFailedItem(item);
+        AddFailedItem(FailedItem.FromCloudFile(cloudFile, localPath, action, errorMessage));
     }
 
     /// <summary>
@@ -117,8 +116,7 @@ public class CloudFileManager : CloudManager<CloudFile>
     /// </summary>
     public void AddFailedItem(string localPath, FileSyncAction action, string errorMessage)
     {
-        var item = FailedItem.FromLocalFile(localPath, action, errorMessage);
-        AddFailedItem(item);
+        AddFailedItem(FailedItem.FromLocalFile(localPath, action, errorMessage));
     }
 
     /// <summary>
@@ -391,13 +389,11 @@ public class CloudFileManager : CloudManager<CloudFile>
         
         lock (_itemsLock)
         {
-            var matchingFile = _cloudItems.FirstOrDefault(f => 
+            return _cloudItems.FirstOrDefault(f => 
             f.NameHistory != null 
             && f.NameHistory.Any(h => h.Name.Equals(fileName, StringComparison.OrdinalIgnoreCase))
             && f.FullPath != null
             && Path.GetDirectoryName(f.FullPath)?.Replace('\\', '/').Equals(parentPath, StringComparison.OrdinalIgnoreCase) == true);
-        
-            return matchingFile;
         }
     }
 

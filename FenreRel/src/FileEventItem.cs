@@ -22,7 +22,7 @@ public class FileEventItem
             // The timestamp comes from the path as it is now, so a rename keeps the file's time.
             // A file that is already gone gives the 1601 placeholder instead of throwing.
             var fileInfo = new FileInfo(fullPath);
-            var item = new FileEventItem
+            return new FileEventItem
             {
                 EventType = eventType,
                 FullPath = fullPath,
@@ -31,8 +31,6 @@ public class FileEventItem
                 IsLocalSource = true,
                 SyncAction = syncAction
             };
-            
-            return item;
         }
         catch (Exception ex)
         {
@@ -47,7 +45,7 @@ public class FileEventItem
     {
         try
         {
-            var item = new FileEventItem
+            return new FileEventItem
             {
                 EventType = eventType,
                 FullPath = fullPath,
@@ -57,8 +55,6 @@ public class FileEventItem
                 SyncAction = syncAction,
                 CloudFile = cloudFile
             };
-            
-            return item;
         }
         catch (Exception ex)
         {

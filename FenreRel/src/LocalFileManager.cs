@@ -255,8 +255,7 @@ public class LocalFileManager
             // Read file in chunks to avoid loading entire file into memory for large files
             var hash = await md5.ComputeHashAsync(stream, cancellationToken);
             // Gives 32 lowercase hex characters, for example bytes 0xAB 0x01 become "ab01".
-            var checksum = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
-            return checksum;
+            return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
         }
         catch (OperationCanceledException)
         {
